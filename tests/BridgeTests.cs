@@ -1,0 +1,38 @@
+using System.Diagnostics;
+using Xunit;
+
+// Each test runs the built bridge as a user does: mono <exe> <args>, reading its output and exit code.
+public class BridgeTests
+{
+  static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+  static readonly string Exe = Path.Combine(Root, "src/bin/Debug/net48/ExtIOBridge.exe");
+
+  static (int code, string stdout, string stderr) Run(params string[] args)
+  {
+    var psi = new ProcessStartInfo("mono") { RedirectStandardOutput = true, RedirectStandardError = true };
+    psi.ArgumentList.Add(Exe);
+    foreach (var a in args) psi.ArgumentList.Add(a);
+    using var p = Process.Start(psi)!;
+    var err = p.StandardError.ReadToEndAsync();
+    string output = p.StandardOutput.ReadToEnd();
+    Assert.True(p.WaitForExit(30000), "bridge did not exit");
+    return (p.ExitCode, output, err.Result);
+  }
+
+  [Fact]
+  public void SelfTestChecksSampleFormats()
+  {
+    var r = Run("--self-test");
+    Assert.Contains("ExtIO sample formats OK", r.stdout);
+    Assert.Equal(0, r.code);
+  }
+
+  [Fact]
+  public void WrongArgumentCountIsAnError()
+  {
+    var r = Run("only-one");
+    Assert.Contains("[error]", r.stderr);
+    Assert.Contains("ExtIO DLL, center Hz", r.stderr);
+    Assert.Equal(1, r.code);
+  }
+}
