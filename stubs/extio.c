@@ -74,8 +74,8 @@ static void *run(void *arg)
     for (int i = 0; i < BLOCK; i++, n++)
     {
       double a = 2 * M_PI * tone * n / rate, I = 0.5 * cos(a), Q = 0.5 * sin(a);
-      s16[2 * i] = I * 32767; s16[2 * i + 1] = Q * 32767;
-      f32[2 * i] = I; f32[2 * i + 1] = Q;
+      if (type == 7) { f32[2 * i] = I; f32[2 * i + 1] = Q; }
+      else { s16[2 * i] = I * 32767; s16[2 * i + 1] = Q * 32767; }
     }
     cb(BLOCK, 0, 0, type == 7 ? (void *)f32 : (void *)s16);
   }
