@@ -230,7 +230,7 @@ class ExtIOBridge
         Application.DoEvents();
         if (System.Threading.Interlocked.Exchange(ref change,0)!=0)
         {
-          rate=getRate(); center=getLO();
+          rate=getRate(); hardwareCenter=getLO(); if (hardwareCenter>0) center=hardwareCenter;
         }
         Thread.Sleep(10);
       }

@@ -138,7 +138,8 @@ public class BridgeTests
     // The bridge re-reads the rate and LO on its main loop, so a few frames may still carry the old ones.
     Control("lo 7100000\n");
     Assert.Equal(48000, ReadUntil(s, f => f.Center == 7100000).Rate);
-    Control("rate 96000\nswap 1\n");
+    // An LO of zero or less, as at start, keeps the last center.
+    Control("lo 0\nrate 96000\nswap 1\n");
     var f = ReadUntil(s, f => f.Rate == 96000);
     Assert.Equal(7100000, f.Center);
     Assert.True(Tone(f, swapped: true));
