@@ -83,7 +83,7 @@ class ExtIOBridge
     // the main loop to re-read the rate and LO, and 116 and 117 toggle I/Q swap.
     if (count<0)
     {
-      if (status==100 || status==101 || status==104) System.Threading.Interlocked.Exchange(ref change,1);
+      if (status==100 || status==101 || status==104) Interlocked.Exchange(ref change,1);
       if (status==116) swap=true;
       if (status==117) swap=false;
       return 0;
@@ -93,7 +93,7 @@ class ExtIOBridge
     if (quit || count<=0 || count>1048576 || ptr==IntPtr.Zero) return 0;
     // Position is the running pair index of this block's first sample. It is reserved atomically
     // before conversion, so a dropped packet still advances it.
-    long p=System.Threading.Interlocked.Add(ref position,count)-count;
+    long p=Interlocked.Add(ref position,count)-count;
     try
     {
       // Bytes per component: 2 for type 3, 3 for type 5, 1 for types 9 and 10, 4 for all others;
@@ -228,7 +228,7 @@ class ExtIOBridge
         // Pumping messages keeps any driver GUI and window-based callbacks working on this STA
         // thread.
         Application.DoEvents();
-        if (System.Threading.Interlocked.Exchange(ref change,0)!=0)
+        if (Interlocked.Exchange(ref change,0)!=0)
         {
           rate=getRate(); hardwareCenter=getLO(); if (hardwareCenter>0) center=hardwareCenter;
         }
