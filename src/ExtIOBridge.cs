@@ -189,9 +189,9 @@ class ExtIOBridge
       var init=Fn<Init>("InitHW"); var open_=Fn<Open>("OpenHW");
       stop=Fn<VoidFn>("StopHW"); close=Fn<VoidFn>("CloseHW");
       getRate=Fn<GetInt>("GetHWSR"); getLO=Fn<GetInt>("GetHWLO");
-      StringBuilder model=new StringBuilder(256), ver=new StringBuilder(256);
+      StringBuilder name=new StringBuilder(256), model=new StringBuilder(256);
       Console.Error.WriteLine("[phase] InitHW");
-      if (!init(model,ver,ref sampleType)) throw new Exception("InitHW");
+      if (!init(name,model,ref sampleType)) throw new Exception("InitHW");
       if (Array.IndexOf(new[]{3,5,6,7,9,10,11},sampleType)<0) throw new Exception("ExtIO IQ sample type: "+sampleType);
       // The delegate is kept in a static field, with GC.KeepAlive in finally, so it is not
       // collected while native code can still call it.
@@ -200,7 +200,7 @@ class ExtIOBridge
       Console.Error.WriteLine("[phase] OpenHW");
       if (!open_()) throw new Exception("OpenHW");
       open=true;
-      Console.Error.WriteLine("[phase] Hardware open: "+model+" / "+ver+" type="+sampleType);
+      Console.Error.WriteLine("[phase] Hardware open: "+name+" / "+model+" type="+sampleType);
       var show=Fn<VoidFn>("ShowGUI",false); if (show!=null) show();
       rate=getRate();
       Console.Error.WriteLine("[phase] StartHW center="+center);
